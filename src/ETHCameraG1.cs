@@ -1115,6 +1115,43 @@ namespace ASCOM.RenlaBex
         }
 
         /// <summary>
+        /// Returns the last image as int[NumX, NumY], downloading a new one from the camera first.
+        /// </summary>
+        public object ImageArray
+        {
+            get
+            {
+                if (!ImageReady)
+                    throw new InvalidOperationException("Image not ready.");
+                if (DownloadNewImage)
+                    LoadImageFromaCamera();
+                // The camera counts rows from the opposite edge, so the buffer's last row is the
+                // image's first.
+                int[,] Image = new int[ImageDataW, ImageDataD];
+                for (int y = 0; y < ImageDataD; y++)
+                    for (int x = 0; x < ImageDataW; x++)
+                        Image[x, y] = ImageData[(ImageDataD - 1 - y) * ImageDataW + x];
+                return Image;
+            }
+        }
+
+        /// <summary>
+        /// Returns the same image as ImageArray, as object[NumX, NumY].
+        /// </summary>
+        public object ImageArrayVariant
+        {
+            get
+            {
+                int[,] Image = (int[,])ImageArray;
+                ImageDataVariant = new Object[Image.GetLength(0), Image.GetLength(1)];
+                for (int y = 0; y < Image.GetLength(1); y++)
+                    for (int x = 0; x < Image.GetLength(0); x++)
+                        ImageDataVariant[x, y] = Image[x, y];
+                return ImageDataVariant;
+            }
+        }
+
+        /// <summary>
         /// Gets or sets the current horizontal binning factor.
         /// </summary>
         public short BinX
