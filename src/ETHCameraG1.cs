@@ -1571,7 +1571,7 @@ namespace ASCOM.RenlaBex
                         // Durations are narrowed to short, so only values up to 32767 ms keep
                         // their size. The sign carries the direction: north and east are positive,
                         // south and west negative.
-                        Driver._MoveTelescope(CameraHandle, (short)RADurationMs, (short)Duration);
+                        Driver._MoveTelescope(CameraHandle, (short)RADurationMs, (short)(Direction == GuideDirections.guideNorth ? Duration : -Duration));
                         RAWaiting = false;
                         RADurationMs = 0;
                     }
@@ -1592,7 +1592,7 @@ namespace ASCOM.RenlaBex
                     if(DecWaiting)
                     {
                         GTimer.Stop();
-                        Driver._MoveTelescope(CameraHandle, (short)Duration, (short)DecDurationMs);
+                        Driver._MoveTelescope(CameraHandle, (short)(Direction == GuideDirections.guideEast ? Duration : -Duration), (short)DecDurationMs);
                         DecWaiting = false;
                         DecDurationMs = 0;
                     }
