@@ -185,8 +185,8 @@ namespace ASCOM.RenlaBex
 
                 try
                 {
-                    // Int32.MaxValue for heating and fan means "no stored value". The setup dialog
-                    // clamps it to the camera maximum.
+                    // Int32.MaxValue for heating and fan means "no stored value". Connecting and the
+                    // setup dialog clamp it to the camera maximum.
                     Heating = int.Parse(profile.GetValue(s_csDriverID, csHeatingInt2, ""));
                 }
                 catch
@@ -955,7 +955,7 @@ namespace ASCOM.RenlaBex
                 Driver._SetReadMode(CameraHandle, ReadMode);
             }
 
-            ExpStartTime = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss");
+            ExpStartTime = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             // For dark frames on cameras that do not read before closing, the shutter open and
             // close times are added to the requested duration. The addition is in whole seconds;
             // for example, 1500 ms + 800 ms adds 2.
@@ -1064,7 +1064,7 @@ namespace ASCOM.RenlaBex
                         // The seconds keep four decimals, giving a value such as
                         // 2024-01-05T21:03:07.1250 instead of the whole seconds used at start.
                         ExpStartTime = year.ToString("0000") + "-" + month.ToString("00") + "-" + day.ToString("00") + "T" +
-                                        hour.ToString("00") + ":" + minute.ToString("00") + ":" + second.ToString("00.0000");
+                                        hour.ToString("00") + ":" + minute.ToString("00") + ":" + second.ToString("00.0000", CultureInfo.InvariantCulture);
                     }
                 }    
 
@@ -1893,6 +1893,7 @@ namespace ASCOM.RenlaBex
 
                 SaveSettings();
             }
+            F.Dispose();
         }
         #endregion
 
@@ -2040,6 +2041,8 @@ namespace ASCOM.RenlaBex
             }
             if( AbleToHeating )
             {
+                if (Heating > MaxHeatingValue)
+                    Heating = MaxHeatingValue;
                 lock( CameraDriverLock )
                 {
                     Driver._SetWindowHeating(CameraHandle, (byte) Heating);
@@ -2047,6 +2050,8 @@ namespace ASCOM.RenlaBex
             }
             if(AbleToFan)
             {
+                if (FanControl > FanControlMax)
+                    FanControl = FanControlMax;
                 lock (CameraDriverLock)
                 {
                     try
@@ -2104,6 +2109,7 @@ namespace ASCOM.RenlaBex
 
         public void Dispose()
         {
+            SetCameraConnect(false);
         }
 
        #endregion

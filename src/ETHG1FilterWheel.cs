@@ -110,11 +110,15 @@ namespace ASCOM.RenlaBex
             {
                 if (CameraConnected)
                 {
-                    byte on;
+                    byte on, ok;
+                    lock (CameraDriverLock)
+                    {
+                        ok = Driver._GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out on);
+                    }
                     // A zero return means the query itself failed, and on == 0 means the camera
                     // reports itself offline; either way the driver drops its own connection so
                     // later calls see Connected false.
-                    if ((Driver._GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out on) == 0) || (on == 0))
+                    if ((ok == 0) || (on == 0))
                     {
                         SetCameraConnect(false); LastErrorString = "Connection to camera failed."; return false;
                     }
@@ -193,27 +197,30 @@ namespace ASCOM.RenlaBex
             // library on the same handle at once.
             CameraDriverLock = CameraObject.CameraDriverLock as object;
 
-            UInt32 par = 0;
-            FilterCount = 0;
-            // A failed query leaves FilterCount at 0, so no arrays are built and Names and
-            // FocusOffsets return their placeholders.
-            if (Driver._GetIntegerParameter(CameraHandle, Drivers.gipFilters, out par) != 0)
+            lock (CameraDriverLock)
             {
-                FilterCount = par;
-            }
+                UInt32 par = 0;
+                FilterCount = 0;
+                // A failed query leaves FilterCount at 0, so no arrays are built and Names and
+                // FocusOffsets return their placeholders.
+                if (Driver._GetIntegerParameter(CameraHandle, Drivers.gipFilters, out par) != 0)
+                {
+                    FilterCount = par;
+                }
 
-            if (FilterCount != 0)
-            {
-                FilterOffsets = new int[FilterCount];
-                FilterNames = new string[FilterCount];
-                // An entry whose enumeration fails keeps a null name and a zero offset; the array
-                // lengths still equal FilterCount.
-                for (uint i = 0; i < FilterCount; i++)
-                    if (Driver._EnumerateFilters2(CameraHandle, i, 255, dum, out uintdummy, out intdummy) != 0)
-                    {
-                        FilterNames[i] = Convert.ToString(dum);
-                        FilterOffsets[i] = intdummy;
-                    }
+                if (FilterCount != 0)
+                {
+                    FilterOffsets = new int[FilterCount];
+                    FilterNames = new string[FilterCount];
+                    // An entry whose enumeration fails keeps a null name and a zero offset; the array
+                    // lengths still equal FilterCount.
+                    for (uint i = 0; i < FilterCount; i++)
+                        if (Driver._EnumerateFilters2(CameraHandle, i, 255, dum, out uintdummy, out intdummy) != 0)
+                        {
+                            FilterNames[i] = Convert.ToString(dum);
+                            FilterOffsets[i] = intdummy;
+                        }
+                }
             }
         }
 
@@ -282,6 +289,7 @@ namespace ASCOM.RenlaBex
             // An empty or unparsable entry keeps the previous id instead of resetting it to 0.
             try { if (F.CameraIdText != "") CameraId = uint.Parse(F.CameraIdText); else CameraId = old_cameraid; }
             catch (Exception) { CameraId = old_cameraid; };
+            F.Dispose();
 
             // Saved even when the dialog is cancelled; an unchanged id is then written back
             // unchanged.
@@ -314,6 +322,7 @@ namespace ASCOM.RenlaBex
 
         public void Dispose()
         {
+            SetCameraConnect(false);
         }
 
         public string Description

@@ -173,6 +173,25 @@ public class ExposureTests : DriverTest
     }
 
     [Fact]
+    public void StartTimesKeepTheirFormatInALocaleWithCommaDecimals()
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+        try
+        {
+            ETHCameraG1 mono = Camera(Mono), colour = Camera(Colour);
+            Expose(mono, 0.1, true);
+            Expose(colour, 0.1, true);
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d$", mono.LastExposureStartTime);
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{4}$", colour.LastExposureStartTime);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void LightIsBrighterThanDark()
     {
         ETHCameraG1 camera = Camera(Mono);
