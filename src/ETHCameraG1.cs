@@ -437,9 +437,9 @@ namespace ASCOM.RenlaBex
                 string Desc;
                 StringBuilder data = new StringBuilder(256);
 
-                // The description joins string parameters 1 and 0, separated by a comma. The
-                // second part is omitted when it is empty after trimming.
-                if(!(CameraConnected && GetStringParameter(CameraHandle, 1u, 255, data) > 0))
+                // The description joins gspManufacturer and gspCameraDescription, separated by a comma.
+                // The second part is omitted when it is empty after trimming.
+                if(!(CameraConnected && GetStringParameter(CameraHandle, Drivers.gspManufacturer, 255, data) > 0))
                 {
                     LastErrorString = "Camera not connect.";
                     throw new NotConnectedException();
@@ -447,7 +447,7 @@ namespace ASCOM.RenlaBex
 
                 Desc = data.ToString().Trim();
 
-                if(!(CameraConnected && GetStringParameter(CameraHandle, 0u, 255, data) > 0))
+                if(!(CameraConnected && GetStringParameter(CameraHandle, Drivers.gspCameraDescription, 255, data) > 0))
                 {
                     LastErrorString = "Camera not connect.";
                     throw new NotConnectedException();
@@ -512,7 +512,7 @@ namespace ASCOM.RenlaBex
                     else
                     {
                         byte GUsbLowspeed;
-                        if(GetBooleanParameter(CameraHandle, 0u, out GUsbLowspeed)==0 || GUsbLowspeed==0)
+                        if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed)==0 || GUsbLowspeed==0)
                         {
                             // A lost link found while the camera is idle disconnects the camera
                             // and reports an error state instead of throwing.
@@ -542,7 +542,7 @@ namespace ASCOM.RenlaBex
                     byte GUsbLowspeed;
                     // Reading Connected also probes the link. It can therefore turn a previously
                     // connected camera into a disconnected one.
-                    if(GetBooleanParameter(CameraHandle, 0u, out GUsbLowspeed)==0 || GUsbLowspeed==0)
+                    if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed)==0 || GUsbLowspeed==0)
                     {
                         SetCameraConnect(false);
                         LastErrorString = "Connection to camera failed.";
@@ -594,7 +594,7 @@ namespace ASCOM.RenlaBex
             get 
             {
                 UInt32 Width;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 1u, out Width)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipChipW, out Width)>0)
                 {
                     return (int)Width;
                 }
@@ -608,7 +608,7 @@ namespace ASCOM.RenlaBex
             get 
             {
                 UInt32 Height;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 2u, out Height)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipChipD, out Height)>0)
                 {
                     return (int)Height;
                 }
@@ -632,7 +632,7 @@ namespace ASCOM.RenlaBex
                 }
                 else
                 {
-                    if(GetValue(CameraHandle, 20u, out fELADU)==0)
+                    if(GetValue(CameraHandle, Drivers.gvADCGain, out fELADU)==0)
                     {
                         LastErrorString = "ElectronsPerADU is not available.";
                         throw new Exception(LastErrorString);
@@ -662,7 +662,7 @@ namespace ASCOM.RenlaBex
             get 
             {
                 byte Value;
-                if (CameraConnected && GetBooleanParameter(CameraHandle, 3u, out Value) > 0)
+                if (CameraConnected && GetBooleanParameter(CameraHandle, Drivers.gbpShutter, out Value) > 0)
                 {
                     return Value != 0;
                 }
@@ -840,9 +840,9 @@ namespace ASCOM.RenlaBex
             }
 
             byte GUsbLowspeed;
-            // Boolean parameter 0 doubles as the link check throughout the driver. A failed read
+            // gbpConnected is the link check throughout the driver. A failed read
             // or a zero value is taken as a lost connection, and the camera is disconnected.
-            if (GetBooleanParameter(CameraHandle, 0u, out GUsbLowspeed) == 0 || GUsbLowspeed == 0)
+            if (GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed) == 0 || GUsbLowspeed == 0)
             {
                 SetCameraConnect(false);
                 LastErrorString = "Connection to camera failed.";
@@ -854,20 +854,20 @@ namespace ASCOM.RenlaBex
             UInt32 BinMax;
             // The return codes of these integer reads are ignored. If a read fails, the binning
             // and size checks compare against whatever the out value holds.
-            GetIntegerParameter(CameraHandle, 5u, out BinMax);
+            GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out BinMax);
 			if (BinningX > BinMax) 
             {
 				LastErrorString = "Invalid horizontal binning (XBin).";
 				throw new Exception("Invalid horizontal binning (XBin).");
 			}
-            GetIntegerParameter(CameraHandle, 6u, out BinMax);
+            GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out BinMax);
 			if (BinningY > BinMax) 
             {
 				LastErrorString = "Invalid vertical binning (YBin).";
 				throw new Exception("Invalid vertical binning (YBin).");
 			}
-            GetIntegerParameter(CameraHandle, 1u, out width); 
-            GetIntegerParameter(CameraHandle, 2u, out height);
+            GetIntegerParameter(CameraHandle, Drivers.gipChipW, out width); 
+            GetIntegerParameter(CameraHandle, Drivers.gipChipD, out height);
             // A zero NumX/NumY means the full chip size. It is filled in from the unbinned size
             // before validation.
             if(ImageW==0)
@@ -1053,9 +1053,9 @@ namespace ASCOM.RenlaBex
                 Driver._ReadImage(CameraHandle, ImageDataSize * 2, ImageData);
 
                 Byte ShutterIsOpen = 0;
-                // The start time is replaced by the camera's own image timestamp only when boolean
-                // parameter 16 reads non-zero. Otherwise the host UTC time taken at start is kept.
-                if (GetBooleanParameter(CameraHandle, 16u, out ShutterIsOpen)>0 && ShutterIsOpen != 0)
+                // The start time is replaced by the camera's own image timestamp only when gbpGPS
+                // reads non-zero. Otherwise the host UTC time taken at start is kept.
+                if (GetBooleanParameter(CameraHandle, Drivers.gbpGPS, out ShutterIsOpen)>0 && ShutterIsOpen != 0)
                 {
                     int year, month, day, hour, minute;
                     Double second;
@@ -1169,7 +1169,7 @@ namespace ASCOM.RenlaBex
                 if(CameraConnected)
                 {
                     UInt32 MaxBinning;
-                    byte ret = GetIntegerParameter(CameraHandle, 5u, out MaxBinning);
+                    byte ret = GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out MaxBinning);
                     if (value > ((int)MaxBinning))
                         throw new System.Exception("Invalid BinX value");
                 }
@@ -1193,7 +1193,7 @@ namespace ASCOM.RenlaBex
                 if(CameraConnected)
                 {
                     UInt32 MaxBinning;
-                    byte ret = GetIntegerParameter(CameraHandle, 6u, out MaxBinning);
+                    byte ret = GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out MaxBinning);
                     if (value > ((int)MaxBinning))
                         throw new System.Exception("Invalid BinY value");
                 }
@@ -1216,7 +1216,7 @@ namespace ASCOM.RenlaBex
             get 
             {
                 UInt32 Width;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 5u, out Width)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out Width)>0)
                 {
                     return (short)Width;
                 }
@@ -1233,7 +1233,7 @@ namespace ASCOM.RenlaBex
             get 
             {
                 UInt32 Width;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 6u, out Width)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out Width)>0)
                 {
                     return (short)Width;
                 }
@@ -1280,7 +1280,7 @@ namespace ASCOM.RenlaBex
             get
             {
                 UInt32 W;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 3u, out W)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipPixelW, out W)>0)
                 {
                     // The camera reports the pixel size in thousandths of a micron. For example,
                     // 4540 becomes 4.54 µm.
@@ -1299,7 +1299,7 @@ namespace ASCOM.RenlaBex
             get
             {
                 UInt32 H;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 4u, out H)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipPixelD, out H)>0)
                 {
                     return (double)H / 1000;
                 }
@@ -1346,7 +1346,7 @@ namespace ASCOM.RenlaBex
             get
             {
                 float Temperature;
-                if(CameraConnected && GetValue(CameraHandle, 0u, out Temperature)>0)
+                if(CameraConnected && GetValue(CameraHandle, Drivers.gvChipTemperature, out Temperature)>0)
                 {
                     return (double)Temperature;
                 }
@@ -1376,7 +1376,7 @@ namespace ASCOM.RenlaBex
                 if(AbleToCool)
                 {
                     float CoolerPower;
-                    if(CameraConnected && GetValue(CameraHandle, 11u, out CoolerPower)>0)
+                    if(CameraConnected && GetValue(CameraHandle, Drivers.gvPowerUtilization, out CoolerPower)>0)
                     {
                         // The camera reports cooler power as a fraction. For example, 0.37 becomes
                         // 37 %.
@@ -1400,7 +1400,7 @@ namespace ASCOM.RenlaBex
             get
             {
                 byte RegulationEnabled;
-                if(CameraConnected && GetBooleanParameter(CameraHandle, 4u, out RegulationEnabled)>0)
+                if(CameraConnected && GetBooleanParameter(CameraHandle, Drivers.gbpCooler, out RegulationEnabled)>0)
                 {
                     return RegulationEnabled != 0;
                 }
@@ -1460,7 +1460,7 @@ namespace ASCOM.RenlaBex
 			        LastErrorString = "Camera not connect.";
 			        throw new System.Exception(LastErrorString);
 		        }
-                else if(GetValue(CameraHandle, 1u, out Temperature)==0)
+                else if(GetValue(CameraHandle, Drivers.gvHotTemperature, out Temperature)==0)
                 {
                     LastErrorString = "HeatSinkTemperature is not available.";
                     throw new System.Exception(LastErrorString);
@@ -1489,14 +1489,14 @@ namespace ASCOM.RenlaBex
                 {
                     CoolerIsOn = value;
                     float Temperature;
-                    // Switching off sets the target to the value of parameter 2, or 20 °C if it
+                    // Switching off sets the target to gvCameraTemperature, or 20 °C if it
                     // cannot be read. The camera then ramps toward that value instead of stopping
                     // abruptly.
                     if(!value)
                     {
                         Temperature = 0;
                         
-                        if(GetValue(CameraHandle, 2u, out Temperature)>0)
+                        if(GetValue(CameraHandle, Drivers.gvCameraTemperature, out Temperature)>0)
                             CameraWishTemperature = (double)Temperature;
                         else
                             CameraWishTemperature = 20;
@@ -1925,8 +1925,8 @@ namespace ASCOM.RenlaBex
                     CameraHandle = CameraHandler.GetCameraHandle(CameraId);
                     Driver = CameraHandler.GetCameraDriver(CameraId);
                     byte OnLine;
-                    // Parameter 65536 decides whether power utilisation is read at all.
-                    ReadPowerUtilization = GetBooleanParameter(CameraHandle, 65536u, out OnLine) > 0 && OnLine != 0;
+                    // gbpReadPowerUtilization decides whether power utilisation is read at all.
+                    ReadPowerUtilization = GetBooleanParameter(CameraHandle, Drivers.gbpReadPowerUtilization, out OnLine) > 0 && OnLine != 0;
                 }
             }
             // Capability setup runs before CameraConnected is set, so public members still see the
@@ -1954,8 +1954,8 @@ namespace ASCOM.RenlaBex
 
                 UInt32 width;
                 UInt32 height;
-                GetIntegerParameter(CameraHandle, 1u, out width);
-                GetIntegerParameter(CameraHandle, 2u, out height);
+                GetIntegerParameter(CameraHandle, Drivers.gipChipW, out width);
+                GetIntegerParameter(CameraHandle, Drivers.gipChipD, out height);
                 if (ImageW == 0)
                     ImageW = (int)width;
                 if (ImageD == 0)
@@ -1973,28 +1973,28 @@ namespace ASCOM.RenlaBex
                 UInt32 ValueI=0;
                 // Each capability is true only when the parameter read succeeds and is non-zero. A
                 // read failure therefore disables the feature instead of throwing.
-                ReadBeforeClose = GetBooleanParameter(CameraHandle, 15u, out Value)>0 && Value != 0;
-                AbleToHeating = GetIntegerParameter(CameraHandle, 14u, out ValueI)>0 && ValueI != 0;
+                ReadBeforeClose = GetBooleanParameter(CameraHandle, Drivers.gbpReadBeforeClose, out Value)>0 && Value != 0;
+                AbleToHeating = GetIntegerParameter(CameraHandle, Drivers.gipMaxWindowHeating, out ValueI)>0 && ValueI != 0;
                 // For heating, the integer parameter is both the availability flag and the maximum
                 // heating value.
                 if(AbleToHeating)
                     MaxHeatingValue = (int)ValueI;
-                AbleToPreflash = GetBooleanParameter(CameraHandle, 9u, out Value)>0 && Value != 0;
+                AbleToPreflash = GetBooleanParameter(CameraHandle, Drivers.gbpPreflash, out Value)>0 && Value != 0;
 
-                AbleToCool = GetBooleanParameter(CameraHandle, 4u, out Value)>0 && Value != 0;
-                AbleToFan = GetBooleanParameter(CameraHandle, 5u, out Value)>0 && Value != 0;
-                AbleToGuide = GetBooleanParameter(CameraHandle, 7u, out Value)>0 && Value != 0;
-                AbleToGain = GetBooleanParameter(CameraHandle, 13u, out Value)>0 && Value != 0;
+                AbleToCool = GetBooleanParameter(CameraHandle, Drivers.gbpCooler, out Value)>0 && Value != 0;
+                AbleToFan = GetBooleanParameter(CameraHandle, Drivers.gbpFan, out Value)>0 && Value != 0;
+                AbleToGuide = GetBooleanParameter(CameraHandle, Drivers.gbpGuide, out Value)>0 && Value != 0;
+                AbleToGain = GetBooleanParameter(CameraHandle, Drivers.gbpGain, out Value)>0 && Value != 0;
                 if (AbleToFan)
                 {
-                    if (GetIntegerParameter(CameraHandle, 15u, out ValueI) > 0 && ValueI != 0)
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipMaxFan, out ValueI) > 0 && ValueI != 0)
                     {
                         FanControlMax = (int)ValueI;
                     }
                 }
                 if (AbleToGain)
                 {
-                    if (GetIntegerParameter(CameraHandle, 16u, out ValueI) > 0 && ValueI != 0)
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipMaxGain, out ValueI) > 0 && ValueI != 0)
                     {
                         CameraGainMax = ValueI;
                         // The stored gain is clamped to the maximum the camera reports. If the
@@ -2030,7 +2030,7 @@ namespace ASCOM.RenlaBex
                 float Temperature = 0;
                 // The cooling target is only re-sent when the cooler was on before reconnecting
                 // and the sensor temperature differs from the target.
-                if(CoolerIsOn && GetValue(CameraHandle, 0u, out Temperature)>0 && CameraWishTemperature != Temperature)
+                if(CoolerIsOn && GetValue(CameraHandle, Drivers.gvChipTemperature, out Temperature)>0 && CameraWishTemperature != Temperature)
                 {
                     lock( CameraDriverLock )
                     {
@@ -2075,11 +2075,11 @@ namespace ASCOM.RenlaBex
 
         public string Action(string actionName, string actionParameters)
         {
-            // "LineTime" is the only action handled. It returns integer parameter 18 as text.
+            // "LineTime" is the only action handled. It returns gipLineTime as text.
             if(actionName == "LineTime")
             {
                 UInt32 Time;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, 18u, out Time)>0)
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipLineTime, out Time)>0)
                 {
                     return Time.ToString();
                 }
@@ -2163,11 +2163,11 @@ namespace ASCOM.RenlaBex
                 if (CameraConnected)
                 {
                     byte ColorCCD;
-                    if (GetBooleanParameter(CameraHandle, 128u, out ColorCCD) > 0 && ColorCCD != 0)
+                    if (GetBooleanParameter(CameraHandle, Drivers.gbpRGB, out ColorCCD) > 0 && ColorCCD != 0)
                     {
                         byte HalfStep;
-                        GetBooleanParameter(CameraHandle, 131u, out HalfStep);
-                        // For a colour sensor, a non-zero boolean parameter 131 (132 for Y) shifts
+                        GetBooleanParameter(CameraHandle, Drivers.gbpDebayerXOdd, out HalfStep);
+                        // For a colour sensor, a non-zero gbpDebayerXOdd (gbpDebayerYOdd for Y) shifts
                         // the Bayer pattern start by one pixel.
                         return HalfStep != 0 ? (short)1 : (short)0;
                     }
@@ -2189,10 +2189,10 @@ namespace ASCOM.RenlaBex
                 if (CameraConnected)
                 {
                     byte ColorCCD;
-                    if (GetBooleanParameter(CameraHandle, 128u, out ColorCCD) > 0 && ColorCCD != 0)
+                    if (GetBooleanParameter(CameraHandle, Drivers.gbpRGB, out ColorCCD) > 0 && ColorCCD != 0)
                     {
                         byte HalfStep;
-                        GetBooleanParameter(CameraHandle, 132u, out HalfStep);
+                        GetBooleanParameter(CameraHandle, Drivers.gbpDebayerYOdd, out HalfStep);
                         return HalfStep != 0 ? (short)1 : (short)0;
                     }
                     else
@@ -2233,7 +2233,7 @@ namespace ASCOM.RenlaBex
                     // The maximum exposure is reported in milliseconds. For example, 3600000
                     // becomes 3600 s. If the parameter is unavailable, the result is
                     // Int32.MaxValue milliseconds, which is 2147483.647 s.
-                    if (GetIntegerParameter(CameraHandle, 10u, out ExpMax) > 0)
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipMaximalExposure, out ExpMax) > 0)
                         return ExpMax / 1000.0;
                     else
                         return 2147483.647; //Int32.Max / 1000 * 1sec
@@ -2255,7 +2255,7 @@ namespace ASCOM.RenlaBex
                     UInt32 ExpMin;
                     // The minimum exposure is reported in microseconds. For example, 1000 becomes
                     // 0.001 s.
-                    if (GetIntegerParameter(CameraHandle, 9u, out ExpMin) > 0)
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipMinimalExposure, out ExpMin) > 0)
                         return ExpMin / 1000000.0;
                     else
                         throw new MethodNotImplementedException("CommandString");
@@ -2295,13 +2295,13 @@ namespace ASCOM.RenlaBex
                 if (CameraConnected)
                 {
                     UInt32 FastRead;
-                    // Integer parameters 13 and 12 hold the read mode index to use for fast and
-                    // normal readout. Setting FastReadout only changes ReadMode, and the new mode
-                    // is applied at the next StartExposure.
-                    if (GetIntegerParameter(CameraHandle, 13u, out FastRead) == 0)
+                    // gipPreviewReadMode and gipDefaultReadMode hold the read mode index to use for
+                    // fast and normal readout. Setting FastReadout only changes ReadMode, and the
+                    // new mode is applied at the next StartExposure.
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipPreviewReadMode, out FastRead) == 0)
                         throw new PropertyNotImplementedException();
                     UInt32 NormRead;
-                    if (GetIntegerParameter(CameraHandle, 12u, out NormRead) == 0)
+                    if (GetIntegerParameter(CameraHandle, Drivers.gipDefaultReadMode, out NormRead) == 0)
                         throw new PropertyNotImplementedException();
                     if (value)
                         ReadMode = (int)FastRead;
@@ -2423,7 +2423,7 @@ namespace ASCOM.RenlaBex
             get
             {
                 StringBuilder data = new StringBuilder(256);
-                if(CameraConnected && GetStringParameter(CameraHandle, 3u, 255, data)>0)
+                if(CameraConnected && GetStringParameter(CameraHandle, Drivers.gspChipDescription, 255, data)>0)
                 {
                     return data.ToString().Trim();
                 }
@@ -2444,7 +2444,7 @@ namespace ASCOM.RenlaBex
                     byte ColorCCD;
                     // Any colour sensor is reported as RGGB. The Bayer offsets describe the shift
                     // from that pattern.
-                    if(GetBooleanParameter(CameraHandle, 128u, out ColorCCD)>0 && ColorCCD != 0)
+                    if(GetBooleanParameter(CameraHandle, Drivers.gbpRGB, out ColorCCD)>0 && ColorCCD != 0)
                         return SensorType.RGGB;
                     else
                         return SensorType.Monochrome;
