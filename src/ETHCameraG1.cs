@@ -511,8 +511,8 @@ namespace ASCOM.RenlaBex
                     }
                     else
                     {
-                        byte GUsbLowspeed;
-                        if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed)==0 || GUsbLowspeed==0)
+                        byte OnLine;
+                        if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out OnLine)==0 || OnLine==0)
                         {
                             // A lost link found while the camera is idle disconnects the camera
                             // and reports an error state instead of throwing.
@@ -539,10 +539,10 @@ namespace ASCOM.RenlaBex
             {
                 if (CameraConnected)
                 {
-                    byte GUsbLowspeed;
+                    byte OnLine;
                     // Reading Connected also probes the link. It can therefore turn a previously
                     // connected camera into a disconnected one.
-                    if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed)==0 || GUsbLowspeed==0)
+                    if(GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out OnLine)==0 || OnLine==0)
                     {
                         SetCameraConnect(false);
                         LastErrorString = "Connection to camera failed.";
@@ -839,10 +839,10 @@ namespace ASCOM.RenlaBex
                 throw new NotConnectedException();
             }
 
-            byte GUsbLowspeed;
+            byte OnLine;
             // gbpConnected is the link check throughout the driver. A failed read
             // or a zero value is taken as a lost connection, and the camera is disconnected.
-            if (GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out GUsbLowspeed) == 0 || GUsbLowspeed == 0)
+            if (GetBooleanParameter(CameraHandle, Drivers.gbpConnected, out OnLine) == 0 || OnLine == 0)
             {
                 SetCameraConnect(false);
                 LastErrorString = "Connection to camera failed.";
@@ -1052,10 +1052,10 @@ namespace ASCOM.RenlaBex
                 // 5000 pixels and 10000 bytes.
                 Driver._ReadImage(CameraHandle, ImageDataSize * 2, ImageData);
 
-                Byte ShutterIsOpen = 0;
+                Byte HasGPS = 0;
                 // The start time is replaced by the camera's own image timestamp only when gbpGPS
                 // reads non-zero. Otherwise the host UTC time taken at start is kept.
-                if (GetBooleanParameter(CameraHandle, Drivers.gbpGPS, out ShutterIsOpen)>0 && ShutterIsOpen != 0)
+                if (GetBooleanParameter(CameraHandle, Drivers.gbpGPS, out HasGPS)>0 && HasGPS != 0)
                 {
                     int year, month, day, hour, minute;
                     Double second;
@@ -1215,10 +1215,10 @@ namespace ASCOM.RenlaBex
         {
             get 
             {
-                UInt32 Width;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out Width)>0)
+                UInt32 MaxBinning;
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out MaxBinning)>0)
                 {
-                    return (short)Width;
+                    return (short)MaxBinning;
                 }
                 else
                     throw new System.Exception("Camera not connect.");
@@ -1232,10 +1232,10 @@ namespace ASCOM.RenlaBex
         {
             get 
             {
-                UInt32 Width;
-                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out Width)>0)
+                UInt32 MaxBinning;
+                if(CameraConnected && GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out MaxBinning)>0)
                 {
-                    return (short)Width;
+                    return (short)MaxBinning;
                 }
                 else
                     throw new System.Exception("Camera not connect.");
@@ -1649,7 +1649,7 @@ namespace ASCOM.RenlaBex
         {
             // The typed id is applied before the probe connection. An unparsable entry keeps the
             // previous id.
-            uint x = CameraId;
+            uint OldCameraId = CameraId;
             try
             {
                 if (F.CameraIdText != "")
@@ -1657,7 +1657,7 @@ namespace ASCOM.RenlaBex
             }
             catch
             {
-                CameraId=x;
+                CameraId=OldCameraId;
             }
 
             try
@@ -1878,17 +1878,17 @@ namespace ASCOM.RenlaBex
                     }
                 }
 
-                UInt32 x = CameraId;
+                UInt32 OldCameraId = CameraId;
                 try
                 {
                     if (F.CameraIdText != "")
                         CameraId = (UInt32)(UInt32.Parse(F.CameraIdText));
                     else
-                        CameraId = x;
+                        CameraId = OldCameraId;
                 }
                 catch
                 {
-                    CameraId=x;
+                    CameraId=OldCameraId;
                 }
 
                 SaveSettings();
@@ -1924,9 +1924,9 @@ namespace ASCOM.RenlaBex
                 {
                     CameraHandle = CameraHandler.GetCameraHandle(CameraId);
                     Driver = CameraHandler.GetCameraDriver(CameraId);
-                    byte OnLine;
+                    byte Value;
                     // gbpReadPowerUtilization decides whether power utilisation is read at all.
-                    ReadPowerUtilization = GetBooleanParameter(CameraHandle, Drivers.gbpReadPowerUtilization, out OnLine) > 0 && OnLine != 0;
+                    ReadPowerUtilization = GetBooleanParameter(CameraHandle, Drivers.gbpReadPowerUtilization, out Value) > 0 && Value != 0;
                 }
             }
             // Capability setup runs before CameraConnected is set, so public members still see the

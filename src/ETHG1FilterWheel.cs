@@ -188,9 +188,9 @@ namespace ASCOM.RenlaBex
         private void OnCameraConnected()
         {
             FilterCount = 0;
-            StringBuilder dum = new StringBuilder(256);
-            UInt32 uintdummy;
-            Int32 intdummy;
+            StringBuilder name = new StringBuilder(256);
+            UInt32 color;
+            Int32 offset;
 
             CCamera CameraObject = CameraHandler.FindId(CameraId, out int ret);
             // Shares the camera's lock so this driver and the camera driver never call the native
@@ -215,10 +215,10 @@ namespace ASCOM.RenlaBex
                     // An entry whose enumeration fails keeps a null name and a zero offset; the array
                     // lengths still equal FilterCount.
                     for (uint i = 0; i < FilterCount; i++)
-                        if (Driver._EnumerateFilters2(CameraHandle, i, 255, dum, out uintdummy, out intdummy) != 0)
+                        if (Driver._EnumerateFilters2(CameraHandle, i, 255, name, out color, out offset) != 0)
                         {
-                            FilterNames[i] = Convert.ToString(dum);
-                            FilterOffsets[i] = intdummy;
+                            FilterNames[i] = Convert.ToString(name);
+                            FilterOffsets[i] = offset;
                         }
                 }
             }
