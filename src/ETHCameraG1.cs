@@ -878,22 +878,22 @@ namespace ASCOM.RenlaBex
             // unbinned. That is why each check multiplies by the binning. For example, with BinX 2
             // and width 1000, StartX 400 plus NumX 100 gives 500 * 2 = 1000, which is accepted;
             // NumX 101 is rejected.
-            if (ImageX < 0 || ImageX * (UInt32)BinningX >= width)
+            if (ImageX < 0 || ImageX * BinningX >= width)
             {
 				LastErrorString = "Invalid subframe horizontal position (StartX).";
 				throw new Exception("Invalid subframe horizontal position (StartX).");
 			}
-            if(ImageY < 0 || ImageY * (UInt32)BinningY >= height)
+            if(ImageY < 0 || ImageY * BinningY >= height)
             {
 				LastErrorString = "Invalid subframe vertiical position (StartY).";
 				throw new Exception("Invalid subframe vertiical position (StartY).");
 			}
-			if((ImageX + ImageW) * (UInt32)BinningX > width)
+			if((ImageX + ImageW) * BinningX > width)
             {
 				LastErrorString = "Invalid subframe horizontal size (NumX).";
 				throw new Exception("Invalid subframe horizontal size (NumX).");
 			}
-			if((ImageY + ImageD) * (UInt32)BinningY > height)
+			if((ImageY + ImageD) * BinningY > height)
             {
 				LastErrorString = "Invalid subframe vertical size (NumY).";
 				throw new Exception("Invalid subframe vertical size (NumY).");
@@ -911,7 +911,7 @@ namespace ASCOM.RenlaBex
             // mirrored within the binned height. For example, with a height of 1000, BinY 2,
             // StartY 100 and NumY 200, the binned height is 500 and the offset sent is 500 - 100 -
             // 200 = 200.
-            ImageDataY = (int)(height / (UInt32)BinningY) - ImageDataY - ImageDataD;
+            ImageDataY = (int)(height / BinningY) - ImageDataY - ImageDataD;
 
 			// The buffer is only reallocated when the pixel count changes. A subframe with the
 			// same area but a different shape reuses the existing array.
@@ -949,7 +949,7 @@ namespace ASCOM.RenlaBex
                 }
                 if(AbleToPreflash)
                 {
-                    Driver._SetPreflash(CameraHandle, (double) Preflash, (UInt32) PreflashNumDelete);
+                    Driver._SetPreflash(CameraHandle, Preflash, (UInt32) PreflashNumDelete);
                 }
                 Driver._SetBinning (CameraHandle, BinningX, BinningY);
                 Driver._SetReadMode(CameraHandle, ReadMode);
@@ -1169,7 +1169,7 @@ namespace ASCOM.RenlaBex
                 if(CameraConnected)
                 {
                     UInt32 MaxBinning;
-                    byte ret = GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out MaxBinning);
+                    GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningX, out MaxBinning);
                     if (value > ((int)MaxBinning))
                         throw new System.Exception("Invalid BinX value");
                 }
@@ -1193,7 +1193,7 @@ namespace ASCOM.RenlaBex
                 if(CameraConnected)
                 {
                     UInt32 MaxBinning;
-                    byte ret = GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out MaxBinning);
+                    GetIntegerParameter(CameraHandle, Drivers.gipMaxBinningY, out MaxBinning);
                     if (value > ((int)MaxBinning))
                         throw new System.Exception("Invalid BinY value");
                 }
@@ -1348,7 +1348,7 @@ namespace ASCOM.RenlaBex
                 float Temperature;
                 if(CameraConnected && GetValue(CameraHandle, Drivers.gvChipTemperature, out Temperature)>0)
                 {
-                    return (double)Temperature;
+                    return Temperature;
                 }
                 else
                     throw new System.Exception("Camera not connect.");
@@ -1497,7 +1497,7 @@ namespace ASCOM.RenlaBex
                         Temperature = 0;
                         
                         if(GetValue(CameraHandle, Drivers.gvCameraTemperature, out Temperature)>0)
-                            CameraWishTemperature = (double)Temperature;
+                            CameraWishTemperature = Temperature;
                         else
                             CameraWishTemperature = 20;
                     }
@@ -1653,7 +1653,7 @@ namespace ASCOM.RenlaBex
             try
             {
                 if (F.CameraIdText != "")
-                    CameraId = (UInt32)(UInt32.Parse(F.CameraIdText));
+                    CameraId = UInt32.Parse(F.CameraIdText);
             }
             catch
             {
@@ -1692,7 +1692,7 @@ namespace ASCOM.RenlaBex
 
                     F.numericUpDownCoolerSpeed.Enabled = AbleToCool;
                     F.numericUpDownGain.Enabled = AbleToGain;
-                    F.numericUpDownGain.Maximum = (decimal) CameraGainMax;
+                    F.numericUpDownGain.Maximum = CameraGainMax;
                     F.numericUpDownFan.Enabled = AbleToFan;
                 }
                 else
@@ -1783,7 +1783,7 @@ namespace ASCOM.RenlaBex
             {
                 if (CameraActGain > CameraGainMax)
                     CameraActGain = CameraGainMax;
-                F.numericUpDownGain.Maximum = (decimal) CameraGainMax;
+                F.numericUpDownGain.Maximum = CameraGainMax;
                 F.numericUpDownGain.Value = (decimal) CameraActGain;
             }
             if (AbleToHeating)
@@ -1882,7 +1882,7 @@ namespace ASCOM.RenlaBex
                 try
                 {
                     if (F.CameraIdText != "")
-                        CameraId = (UInt32)(UInt32.Parse(F.CameraIdText));
+                        CameraId = UInt32.Parse(F.CameraIdText);
                     else
                         CameraId = OldCameraId;
                 }

@@ -195,7 +195,7 @@ namespace ASCOM.RenlaBex
             CCamera CameraObject = CameraHandler.FindId(CameraId, out int ret);
             // Shares the camera's lock so this driver and the camera driver never call the native
             // library on the same handle at once.
-            CameraDriverLock = CameraObject.CameraDriverLock as object;
+            CameraDriverLock = CameraObject.CameraDriverLock;
 
             lock (CameraDriverLock)
             {
@@ -260,12 +260,12 @@ namespace ASCOM.RenlaBex
         public int[] FocusOffsets
         {
             // Returns a one-element array when nothing has been read, so callers never get null.
-            get { if (FilterOffsets == null) { int[] i = { 0 }; return i; } else { return FilterOffsets; }; }
+            get { if (FilterOffsets == null) { return new int[] { 0 }; } else { return FilterOffsets; }; }
         }
 
         public string[] Names
         {
-            get { if (FilterNames == null) { string[] i={"<no filters>"}; return i; } else { return FilterNames; }; }
+            get { if (FilterNames == null) { return new string[] { "<no filters>" }; } else { return FilterNames; }; }
         }
 
         public void SetupDialog()
