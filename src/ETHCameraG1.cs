@@ -1897,7 +1897,7 @@ namespace ASCOM.RenlaBex
         }
         #endregion
 
-        #region IElloDevice Members
+        #region Connection and device commands
         private bool ConnectToCamera()
         {
             // Any previous handle is released first, so reconnecting never leaves two sessions
